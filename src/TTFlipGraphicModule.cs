@@ -10,8 +10,8 @@ public class TTFlipGraphicModule : PartModule
 	private bool rightrender = true;
 	
 	
-	public System.Collections.Generic.List<Transform> leftrenders;
-	public System.Collections.Generic.List<Transform> rightrenders;
+	public System.Collections.Generic.List<Transform> leftrenders = new System.Collections.Generic.List<Transform>();
+	public System.Collections.Generic.List<Transform> rightrenders = new System.Collections.Generic.List<Transform>();
 
 
 	Part parentpart;
@@ -156,8 +156,9 @@ public class TTFlipGraphicModule : PartModule
 
         searchparentcomplete = false;
         searchparentpartiterations = 0;
+        parentpartSPH = part.transform;
 
-        if (parentpart.parent == null) print("Part has no parents");
+        if (parentpartSPH.parent == null) print("Part has no parents");
 
 
         while (searchparentcomplete == false)
