@@ -126,7 +126,7 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 point) => position + Vector3.U(System.Numerics.Vector3.Transform(point.N, rotation));
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-        public Vector3 TransformDirection(float x, float y, float z) => TransformPoint(x, y, z) - position;
+        public Vector3 TransformDirection(float x, float y, float z) => Vector3.U(System.Numerics.Vector3.Transform(new System.Numerics.Vector3(x, y, z), rotation));
         public Vector3 InverseTransformPoint(Vector3 point) => InverseTransformDirection(point - position);
         public Vector3 InverseTransformDirection(Vector3 direction) => Vector3.U(System.Numerics.Vector3.Transform(direction.N, Quaternion.Inverse(rotation)));
 

@@ -11,6 +11,7 @@ public class ModularWheelTests : IDisposable
     readonly Vessel vessel = new GameObject("rover").AddComponent<Vessel>();
     Part part;
     WheelCollider collider;
+    bool withLever;
 
     public ModularWheelTests()
     {
@@ -28,7 +29,7 @@ public class ModularWheelTests : IDisposable
     TTModularWheel Start(StartState state, params string[] settings)
     {
         part = Craft.NewPart("wheel", null, vessel);
-        collider = Craft.WheelModel(part, lever: true);
+        collider = Craft.WheelModel(part, withLever);
         collider.suspensionSpring.spring = 50;
         var wheel = Craft.AddModule<TTModularWheel>(part, settings);
         wheel.OnStart(state);
@@ -229,6 +230,7 @@ public class ModularWheelTests : IDisposable
     [Fact]
     public void WheelTurnsWithRpmAndTheLeverPointsAtIt()
     {
+        withLever = true;
         var wheel = Start(StartState.Landed, "rotationFactor", "6");
         collider.rpm = 100;
         wheel.FixedUpdate();
