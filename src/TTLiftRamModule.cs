@@ -17,7 +17,7 @@ public class TTLiftRamModule : PartModule
     {
         get
         {
-            return part.FindModelAnimators("animateHeat")[0];
+            return part.FindModelAnimators(extendAnimation)[0];
         }
     }
     [KSPField(guiActive = true, guiName = "Locked = ")]
@@ -38,7 +38,7 @@ public class TTLiftRamModule : PartModule
     }
 	
 	public override void OnStart (StartState state) {
-		anim.Play("animateHeat");
+		anim.Play(extendAnimation);
     }
     public void FixedUpdate()
     {
@@ -54,7 +54,7 @@ public class TTLiftRamModule : PartModule
             // extension is shown again after a load.
             foreach (AnimationState State in anim)
             {
-                anim.Play("animateHeat");
+                anim.Play(extendAnimation);
                 State.speed = 0f;
                 State.normalizedTime = extension;
             }

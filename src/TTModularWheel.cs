@@ -438,6 +438,10 @@ public class TTModularWheel : PartModule
                 steer = (steer + csteer) / 2; // average out steering angles somewhat for a more aestetic transition of the steering. Quick hack, and much better looking.
                 steeringTransform.localEulerAngles = new Vector3(0, steer, 0);
             }
+            else
+            {
+                this.motor = 0;
+            }
 
 
             // The old method. This should be the more realistic "no magic torque" method, and it uses less code ;)

@@ -10,6 +10,7 @@ public class LiftRamTests
     readonly Vessel vessel = new GameObject("craft").AddComponent<Vessel>();
     TTLiftRamModule ram;
     AnimationState clip;
+    string clipName = "animateHeat";
 
     public LiftRamTests()
     {
@@ -22,7 +23,7 @@ public class LiftRamTests
     {
         var part = Craft.NewPart("ram", null, vessel);
         var animation = Craft.Child(part.transform, "model").gameObject.AddComponent<Animation>();
-        animation.AddClip("animateHeat");
+        animation.AddClip(clipName);
         clip = animation.Cast<AnimationState>().Single();
         ram = Craft.AddModule<TTLiftRamModule>(part, settings);
         ram.OnStart(StartState.Landed);
@@ -40,6 +41,15 @@ public class LiftRamTests
             Assert.Equal(expected, clip.normalizedTime, 5);
             Assert.Equal(0, clip.speed);
         }
+    }
+
+    [Fact]
+    public void ConfiguredClipNameIsPosed()
+    {
+        clipName = "extendRam";
+        Start("extendAnimation", clipName);
+        ram.FixedUpdate();
+        Assert.Equal(0.25f, clip.normalizedTime, 5);
     }
 
     [Fact]

@@ -139,6 +139,9 @@ public class ModularWheelTests : IDisposable
         wheel.FixedUpdate();
         Assert.Equal(0.25f, wheel.motor);
         Assert.Equal("Rover Mode", wheel.throttlemodeout);
+        vessel.isActiveVessel = false;
+        wheel.FixedUpdate();
+        Assert.Equal(0, wheel.motor);
     }
 
     [Fact]
