@@ -15,7 +15,7 @@ public class TTFlipGraphicModule : PartModule
 
 
 	Part parentpart;
-	Part parentpart2; // As seen in block1/2 - searching stack for parent parts iteratively.
+	Part parentpart2; // Searching stack for parent parts iteratively.
     Transform parentpartSPH;
     Transform parentpart2SPH;
 
