@@ -43,18 +43,18 @@ public class TTFlipGraphicModule : PartModule
 		leftrenders.Clear ();
 		rightrenders.Clear();
 		
-		foreach (MeshRenderer rendertype in this.transform.GetComponentsInChildren<MeshRenderer>())
+		foreach (MeshRenderer meshRenderer in this.transform.GetComponentsInChildren<MeshRenderer>())
 		{
 			// Only the renderer's direct parent name counts. Meshes nested deeper under left or
 			// right are in neither list and keep their default visibility.
-			if (rendertype.transform.parent.name == "left") 
+			if (meshRenderer.transform.parent.name == "left") 
 			{
-				leftrenders.Add (rendertype.transform);
+				leftrenders.Add (meshRenderer.transform);
 
 			}
-			if (rendertype.transform.parent.name == "right")
+			if (meshRenderer.transform.parent.name == "right")
 			{
-				rightrenders.Add (rendertype.transform);			
+				rightrenders.Add (meshRenderer.transform);			
 				}
 		}
         homepart = this.part;

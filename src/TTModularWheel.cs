@@ -492,25 +492,25 @@ public class TTModularWheel : PartModule
             this.wheelModel.RotateAroundLocal(wheelRotationAxis, this.wheelc.rpm * rotationFactor * Time.deltaTime);
             // Only a ground contact updates the visible suspension, smoke and friction. Without
             // contact, the friction curves keep their last values.
-            WheelHit CorrectCollider;
-            if (wheelc.GetGroundHit(out CorrectCollider))
+            WheelHit groundHit;
+            if (wheelc.GetGroundHit(out groundHit))
             {
                 // Shift the contact one physics step along surface velocity, then keep only its
                 // height along the collider's up axis. This way the visible wheel moves straight
                 // along the suspension and sits one radius above the contact.
-                CorrectCollider.point = (Vector3)(CorrectCollider.point + (vessel.srf_velocity * Time.deltaTime));
-                CorrectCollider.point = wheelc.transform.InverseTransformPoint(CorrectCollider.point);
-                CorrectCollider.point = wheelc.transform.TransformPoint(0, CorrectCollider.point.y + contactDisplace, 0);
-                suspensionTransform.position = CorrectCollider.point + (wheelc.transform.up * wheelc.radius);
+                groundHit.point = (Vector3)(groundHit.point + (vessel.srf_velocity * Time.deltaTime));
+                groundHit.point = wheelc.transform.InverseTransformPoint(groundHit.point);
+                groundHit.point = wheelc.transform.TransformPoint(0, groundHit.point.y + contactDisplace, 0);
+                suspensionTransform.position = groundHit.point + (wheelc.transform.up * wheelc.radius);
 
 
 
                 // Smoke shows once the absolute forward and sideways slip together pass
                 // smokestart.
-                if (Math.Abs(CorrectCollider.forwardSlip) + Math.Abs(CorrectCollider.sidewaysSlip) > smokestart)
+                if (Math.Abs(groundHit.forwardSlip) + Math.Abs(groundHit.sidewaysSlip) > smokestart)
                 {//Smoke
 
-                    skidSmoke.transform.position = CorrectCollider.point;
+                    skidSmoke.transform.position = groundHit.point;
                     skidSmoke.particleEmitter.emit = true;
                 }
                 else
@@ -535,16 +535,16 @@ public class TTModularWheel : PartModule
                 // local gravity raised to geecompensation, and falls with slip. Forward slip is
                 // multiplied by 0, so only sideways slip counts. At 1x warp and 9.81, zero slip
                 // gives 0.1, and slip 1 with slidefactor 10 and slidepower .9 gives 0.05.
-                sideway.stiffness = (float)System.Math.Pow(TimeWarp.CurrentRate,timeWarpCompensation) / ((10 + slidefactor * (float)System.Math.Pow(Math.Abs(CorrectCollider.sidewaysSlip) + 0 * Math.Abs(CorrectCollider.forwardSlip), slidepower))) * (float)System.Math.Pow((9.81f / Geeforcevar.magnitude), geecompensation);
+                sideway.stiffness = (float)System.Math.Pow(TimeWarp.CurrentRate,timeWarpCompensation) / ((10 + slidefactor * (float)System.Math.Pow(Math.Abs(groundHit.sidewaysSlip) + 0 * Math.Abs(groundHit.forwardSlip), slidepower))) * (float)System.Math.Pow((9.81f / Geeforcevar.magnitude), geecompensation);
                 // At zero slip this gives 1/7.5, about 0.133, and half that at slip 1. At gravity
                 // 4.905 with geecompensation .5, both curves gain about 1.41. At 2x warp with 1.5,
                 // they gain about 2.83.
-                forway.stiffness = (float)System.Math.Pow(TimeWarp.CurrentRate, timeWarpCompensation)  / ((7.5f * (1 + Math.Abs(CorrectCollider.forwardSlip)))) * (float)Math.Pow((9.81f / Geeforcevar.magnitude),geecompensation);
+                forway.stiffness = (float)System.Math.Pow(TimeWarp.CurrentRate, timeWarpCompensation)  / ((7.5f * (1 + Math.Abs(groundHit.forwardSlip)))) * (float)Math.Pow((9.81f / Geeforcevar.magnitude),geecompensation);
 
                 if (Debugtoggle)
                 {
                     print("partvel " + vessel.srf_velocity.magnitude);
-                    print("skidding at " + Math.Abs(CorrectCollider.forwardSlip) + " by " + Math.Abs(CorrectCollider.sidewaysSlip));
+                    print("skidding at " + Math.Abs(groundHit.forwardSlip) + " by " + Math.Abs(groundHit.sidewaysSlip));
                     print(sideway.stiffness);
                     print(forway.stiffness);
                     print("timewarp : " + TimeWarp.CurrentRate);
