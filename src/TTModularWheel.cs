@@ -379,16 +379,16 @@ public class TTModularWheel : PartModule
                     vel = (float)vessel.srf_velocity.magnitude;
                      // Steering shrinks with surface speed. With maxSteer 45, steerFalloff .25 and
                      // full input, 0 m/s gives 45 degrees and 4 m/s gives 22.5.
-                     steer = (float)(-FlightInputHandler.state.wheelSteer * maxSteer / (1 + vel * steerFalloff)); // Current wheel steer value.
+                     steer = -FlightInputHandler.state.wheelSteer * maxSteer / (1 + vel * steerFalloff); // Current wheel steer value.
 
                     if (throttlemode == false)
                     {
-                         motor = (float)FlightInputHandler.state.wheelThrottle;// wheel throttle instead of main throttle, to allow for it to be pretty much mostly independent of tweakscale or anything else.
+                         motor = FlightInputHandler.state.wheelThrottle;// wheel throttle instead of main throttle, to allow for it to be pretty much mostly independent of tweakscale or anything else.
                         this.throttlemodeout = "Rover Mode";
                     }
                     else
                     {
-                        motor =(float) FlightInputHandler.state.mainThrottle; // Can be affected by tweakscale. Use this for options.
+                        motor = FlightInputHandler.state.mainThrottle; // Can be affected by tweakscale. Use this for options.
                         this.throttlemodeout = "Throttle Mode";
                     }
 
@@ -446,7 +446,7 @@ public class TTModularWheel : PartModule
 
             // The old method. This should be the more realistic "no magic torque" method, and it uses less code ;)
 
-            this.wheelc.motorTorque = (float)((motor * maxMotorTorque * driveDirection * motordirection) * 2) / (1 + (float)System.Math.Pow(this.vessel.srf_velocity.magnitude, .5)); // Torque falls off with the square root of the surface speed.
+            this.wheelc.motorTorque = ((motor * maxMotorTorque * driveDirection * motordirection) * 2) / (1 + (float)System.Math.Pow(this.vessel.srf_velocity.magnitude, .5)); // Torque falls off with the square root of the surface speed.
 
             // Brakes ramp in by brakepercentadd per physics step and release by brakepercentsub.
             // With .03 and .12, full braking takes 34 steps and full release takes 9.
@@ -568,7 +568,7 @@ public class TTModularWheel : PartModule
 
             // Unity's bool conversion is false for a missing or destroyed transform, so parts
             // without rotatingLever1 skip this.
-            if ((bool)rotatingLever)
+            if (rotatingLever)
             {
                 rotatingLever.LookAt(rotatingLever.position + this.part.transform.TransformDirection(1, 0, 0), Vector3.Normalize(wheelModel.position - rotatingLever.position)); // Point the lever at the wheel.
             }

@@ -16,7 +16,7 @@ namespace UnityEngine
         public virtual string name { get; set; }
 
         // False when null or destroyed.
-        public static explicit operator bool(Object o) => o != null && !o.destroyed;
+        public static implicit operator bool(Object o) => o != null && !o.destroyed;
 
         // A destroyed component is gone from its GameObject.
         public static void Destroy(Object obj)
